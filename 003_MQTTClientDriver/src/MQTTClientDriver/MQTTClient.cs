@@ -207,7 +207,7 @@ namespace MQTTClientDriver
                     Module newModule = GenericDriver.Modules.Instance.ModuleList.Find(mc => (mc.Domain == this.Domain && mc.Address == newNode.Address));
                     if (newModule == null)
                     {
-                        GenericDriver.Modules.Instance.Add(new GenericDriver.Module() { Address = newNode.Address, Domain = this.Domain, DeviceType = GenericDriver.Module.DeviceTypes.LIGHT });
+                        GenericDriver.Modules.Instance.Add(new GenericDriver.Module() { Address = newNode.Address, Domain = this.Domain, DeviceType = GenericDriver.Module.DeviceTypes.S_DIGITAL_OUTPUT });
                         GenericDriver.Modules.Instance.SaveModules();
                     }
 

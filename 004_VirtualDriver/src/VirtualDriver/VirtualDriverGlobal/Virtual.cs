@@ -183,7 +183,7 @@ namespace VirtualDriver
             Modules.Instance.Add(new Module()
             {
                 Domain = Domain,
-                DeviceType = Module.DeviceTypes.Unknown,
+                DeviceType = Module.DeviceTypes.S_GENERIC,
                 Address = address
             });
             // Save the new Module (Channel) configuration

@@ -472,25 +472,25 @@ namespace RPiGPIODriver
                     {
                         _initialeRead[i] = true;
                     }
-                    Modules.Instance.Add(new Module() { Domain = this.Domain, Address = pin.ConnectorPin, DeviceType = Module.DeviceTypes.SENSOR, Properties = pars });
+                    Modules.Instance.Add(new Module() { Domain = this.Domain, Address = pin.ConnectorPin, DeviceType = Module.DeviceTypes.S_DIGITAL_INPUT, Properties = pars });
                 }
                 else
                 {
                     if (!pin.IsOutput)
                     {
-                        if (rpiModule.DeviceType != Module.DeviceTypes.SENSOR)
+                        if (rpiModule.DeviceType != Module.DeviceTypes.S_DIGITAL_INPUT)
                         {
                             rpiModule.Properties.Add(new ModuleParameter() { Name = "Sensor.DigitalValue" });
-                            rpiModule.DeviceType = Module.DeviceTypes.SENSOR;
+                            rpiModule.DeviceType = Module.DeviceTypes.S_DIGITAL_INPUT;
                             _initialeRead[i] = true;
                         }
                     }
                     else
                     {
-                        if (rpiModule.DeviceType != Module.DeviceTypes.SWITCH)
+                        if (rpiModule.DeviceType != Module.DeviceTypes.S_DIGITAL_OUTPUT)
                         {
                             rpiModule.Properties.Add(new ModuleParameter() { Name = "Sensor.DigitalValue" });
-                            rpiModule.DeviceType = Module.DeviceTypes.SWITCH;
+                            rpiModule.DeviceType = Module.DeviceTypes.S_DIGITAL_OUTPUT;
                         }
                     }
                 }
@@ -516,8 +516,8 @@ namespace RPiGPIODriver
                         mc.Address == pin.ConnectorPin);
                     if (rpiModule != null)
                     {
-                        if (rpiModule.DeviceType == Module.DeviceTypes.SENSOR ||
-                            rpiModule.DeviceType == Module.DeviceTypes.UNKNOWN)
+                        if (rpiModule.DeviceType == Module.DeviceTypes.S_DIGITAL_INPUT ||
+                            rpiModule.DeviceType == Module.DeviceTypes.S_GENERIC)
                         {
                             DriverPropertyChangedEvent(new DriverPropertyChangedData()
                             {
@@ -527,7 +527,7 @@ namespace RPiGPIODriver
                                 Value = valStr
                             });
                         }
-                        else if (rpiModule.DeviceType == Module.DeviceTypes.DOORWINDOW)
+                        else if (rpiModule.DeviceType == Module.DeviceTypes.S_DOOR)
                         {
                             DriverPropertyChangedEvent(new DriverPropertyChangedData()
                             {
@@ -537,7 +537,7 @@ namespace RPiGPIODriver
                                 Value = valStr
                             });
                         }
-                        else if (rpiModule.DeviceType == Module.DeviceTypes.LEAK)
+                        else if (rpiModule.DeviceType == Module.DeviceTypes.S_LEAK)
                         {
                             DriverPropertyChangedEvent(new DriverPropertyChangedData()
                             {
@@ -547,7 +547,7 @@ namespace RPiGPIODriver
                                 Value = valStr
                             });
                         }
-                        else if (rpiModule.DeviceType == Module.DeviceTypes.MOTION)
+                        else if (rpiModule.DeviceType == Module.DeviceTypes.S_MOTION)
                         {
                             DriverPropertyChangedEvent(new DriverPropertyChangedData()
                             {
