@@ -472,7 +472,7 @@ namespace RPiGPIODriver
                     {
                         _initialeRead[i] = true;
                     }
-                    Modules.Instance.Add(new Module() { Domain = this.Domain, Address = pin.ConnectorPin, DeviceType = Module.DeviceTypes.S_DIGITAL_INPUT, Properties = pars });
+                    Modules.Instance.Add(new Module() { Domain = this.Domain, Address = pin.ConnectorPin, DeviceType = pin.IsOutput ? Module.DeviceTypes.S_DIGITAL_OUTPUT : Module.DeviceTypes.S_DIGITAL_INPUT, Properties = pars });
                 }
                 else
                 {
