@@ -25,12 +25,12 @@ namespace DriverTests
         public void ControlCommandsSendTheMappedPropertyAndUnknownAddressesAnswerEmpty()
         {
             string address = Run("Virtual AddNode");
-            FindModule("Virtual", address).DeviceType = GenericDriver.Module.DeviceTypes.S_DOOR;
+            Modules.Instance.Find("Virtual", address).DeviceType = GenericDriver.Module.DeviceTypes.S_DOOR;
 
             Assert.Equal("1", Run("Virtual ControlOn " + address));
             Assert.True(Output.Contains("event Virtual N1S0 Sensor.DoorWindow 1"));
             Assert.Equal("", Run("Virtual ControlLevel " + address + " 50"));
-            Assert.Single(FindModule("Virtual", address).Properties);
+            Assert.Single(Modules.Instance.Find("Virtual", address).Properties);
 
             Assert.Equal("", Run("Virtual ControlOn N9S0"));
             Assert.Equal("0", Run("Virtual ControlOff N9S0"));
@@ -55,7 +55,7 @@ namespace DriverTests
         public void EachDeviceTypeMapsToItsProperty(string deviceType, string command, string propertyAndValue)
         {
             Run("Virtual AddNode");
-            FindModule("Virtual", "N1S0").DeviceType = (GenericDriver.Module.DeviceTypes)System.Enum.Parse(typeof(GenericDriver.Module.DeviceTypes), deviceType);
+            Modules.Instance.Find("Virtual", "N1S0").DeviceType = (GenericDriver.Module.DeviceTypes)System.Enum.Parse(typeof(GenericDriver.Module.DeviceTypes), deviceType);
 
             Assert.Equal("1", Run("Virtual " + (command.Contains(" ") ? command : command + " N1S0")));
             Assert.True(Output.Contains("event Virtual N1S0 " + propertyAndValue));
@@ -65,12 +65,12 @@ namespace DriverTests
         public void TheHostStoresEachEventValueOnTheModule()
         {
             Run("Virtual AddNode");
-            FindModule("Virtual", "N1S0").DeviceType = GenericDriver.Module.DeviceTypes.S_DIMMER;
+            Modules.Instance.Find("Virtual", "N1S0").DeviceType = GenericDriver.Module.DeviceTypes.S_DIMMER;
 
             Run("Virtual ControlLevel N1S0 40");
             Run("Virtual ControlLevel N1S0 12,5");
 
-            ModuleParameter level = FindModule("Virtual", "N1S0").FindProperty(ModuleParameter.SENSOR_DIMMER_LEVEL);
+            ModuleParameter level = Modules.Instance.Find("Virtual", "N1S0").FindProperty(ModuleParameter.SENSOR_DIMMER_LEVEL);
             Assert.Equal("12,5", level.Value);
             Assert.Equal("40", level.LastValue);
             Assert.True(level.IsChanged);

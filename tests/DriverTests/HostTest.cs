@@ -41,11 +41,6 @@ namespace DriverTests
             Host = new DriverHost.DriverHost(Output);
         }
 
-        protected static GenericDriver.Module FindModule(string domain, string address)
-        {
-            return Modules.Instance.Find(domain, address);
-        }
-
         protected static string TempDirectory()
         {
             string path = Path.Combine(Path.GetTempPath(), "drivertests-" + Guid.NewGuid().ToString("N"));

@@ -95,7 +95,7 @@ namespace DriverTests
         {
             Run("MQTTClient ConnectionAdd " + Connection(_broker.Port));
             Assert.Equal("1", Run("MQTTClient NodeAdd " + NODE));
-            Assert.Equal(GenericDriver.Module.DeviceTypes.S_DIGITAL_OUTPUT, FindModule("MQTTClient", "N1S1").DeviceType);
+            Assert.Equal(GenericDriver.Module.DeviceTypes.S_DIGITAL_OUTPUT, Modules.Instance.Find("MQTTClient", "N1S1").DeviceType);
             Assert.Contains("N1S1", File.ReadAllText(Path.Combine(ConfigDirectory, "modules.xml")));
             Assert.Contains("\"Address\":\"N1S1\"", Run("MQTTClient NodeList"));
 
@@ -103,7 +103,7 @@ namespace DriverTests
             Assert.Contains("lamp/switch", Run("MQTTClient NodeGet 1"));
 
             Assert.Equal("1", Run("MQTTClient NodeRemove 1"));
-            Assert.Null(FindModule("MQTTClient", "N1S1"));
+            Assert.Null(Modules.Instance.Find("MQTTClient", "N1S1"));
             Assert.Equal("[]", Run("MQTTClient NodeList"));
         }
 

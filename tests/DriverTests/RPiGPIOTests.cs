@@ -1,5 +1,6 @@
 using System.IO;
 using System.Runtime.InteropServices;
+using GenericDriver;
 using Xunit;
 
 namespace DriverTests
@@ -36,14 +37,14 @@ namespace DriverTests
         {
             Assert.Equal("1", Run("RPiGPIO SetRevision 1"));
             Assert.Equal("1", Run("RPiGPIO SetPinProperty Pin_P1_11 Enabled 1"));
-            Assert.Equal(GenericDriver.Module.DeviceTypes.S_DIGITAL_INPUT, FindModule("RPiGPIO", "Pin_P1_11").DeviceType);
+            Assert.Equal(GenericDriver.Module.DeviceTypes.S_DIGITAL_INPUT, Modules.Instance.Find("RPiGPIO", "Pin_P1_11").DeviceType);
             Assert.Equal("2", Run("RPiGPIO SetPinProperty Pin_P1_11 GPIOResistor 2"));
             Run("RPiGPIO SetPinProperty Pin_P1_12 IsOutput 1");
             Run("RPiGPIO SetPinProperty Pin_P1_12 Enabled 1");
-            Assert.Equal(GenericDriver.Module.DeviceTypes.S_DIGITAL_OUTPUT, FindModule("RPiGPIO", "Pin_P1_12").DeviceType);
+            Assert.Equal(GenericDriver.Module.DeviceTypes.S_DIGITAL_OUTPUT, Modules.Instance.Find("RPiGPIO", "Pin_P1_12").DeviceType);
 
             Assert.Equal("0", Run("RPiGPIO SetPinProperty Pin_P1_12 Enabled 0"));
-            Assert.Null(FindModule("RPiGPIO", "Pin_P1_12"));
+            Assert.Null(Modules.Instance.Find("RPiGPIO", "Pin_P1_12"));
 
             Restart();
 
@@ -117,7 +118,7 @@ namespace DriverTests
             Run("RPiGPIO SetIsEnabled 1");
             Assert.True(Output.WaitFor("event RPiGPIO Pin_P1_11 Sensor.DigitalValue 0"));
 
-            FindModule("RPiGPIO", "Pin_P1_11").DeviceType = (GenericDriver.Module.DeviceTypes)System.Enum.Parse(typeof(GenericDriver.Module.DeviceTypes), deviceType);
+            Modules.Instance.Find("RPiGPIO", "Pin_P1_11").DeviceType = (GenericDriver.Module.DeviceTypes)System.Enum.Parse(typeof(GenericDriver.Module.DeviceTypes), deviceType);
             SetLevel(17, "1");
 
             Assert.True(Output.WaitFor("event RPiGPIO Pin_P1_11 " + property + " 1"));
