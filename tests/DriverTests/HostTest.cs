@@ -48,6 +48,13 @@ namespace DriverTests
             return path;
         }
 
+        // Replaces a file in one step, as a stand-in may read it at any time.
+        protected static void WriteAtOnce(string path, string text)
+        {
+            File.WriteAllText(path + ".new", text);
+            File.Move(path + ".new", path, true);
+        }
+
         protected static string RepoFile(string path)
         {
             DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory);

@@ -21,9 +21,7 @@ namespace DriverTests
 
         private void SetLevel(int gpio, string level)
         {
-            string path = Path.Combine(_pins, gpio.ToString());
-            File.WriteAllText(path + ".new", level);
-            File.Move(path + ".new", path, true);
+            WriteAtOnce(Path.Combine(_pins, gpio.ToString()), level);
         }
 
         private string Level(int gpio)

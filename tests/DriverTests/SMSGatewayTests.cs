@@ -30,14 +30,6 @@ namespace DriverTests
             Restart();
         }
 
-        // Puts messages into the modem's inbox in one step, as the modem may read it at any time.
-        private void Deliver(string messages)
-        {
-            string inbox = Path.Combine(_folder, "inbox");
-            File.WriteAllText(inbox + ".new", messages);
-            File.Move(inbox + ".new", inbox, true);
-        }
-
         public override void Dispose()
         {
             base.Dispose();
@@ -79,7 +71,7 @@ namespace DriverTests
         public void StoredMessagesFromAllowedSendersAreReceivedWithTheirShortcut()
         {
             Configure(StartModem("modem"), "+100,+101");
-            Deliver("+100\tLight On\n+200\tspam\n+101\thello there\n");
+            WriteAtOnce(Path.Combine(_folder, "inbox"), "+100\tLight On\n+200\tspam\n+101\thello there\n");
 
             Run("SMS Start");
 
@@ -87,7 +79,7 @@ namespace DriverTests
             Assert.True(Output.WaitFor("sms +101 hello there"));
             Assert.False(Output.Contains("sms +200 spam"));
 
-            Deliver("+100\tagain\n");
+            WriteAtOnce(Path.Combine(_folder, "inbox"), "+100\tagain\n");
             Assert.True(Output.WaitFor("sms +100 again"));
             Assert.Equal(1, Output.Count("sms +101 hello there"));
         }
