@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GenericDriver;
@@ -92,6 +93,17 @@ namespace DriverTests
             Assert.Equal(-2.5, parameter.DecimalValue);
             parameter.Value = "open";
             Assert.Equal(0, parameter.DecimalValue);
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(-2.5, parameter.LastDecimalValue);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -116,8 +116,9 @@ namespace GenericDriver
         {
             get
             {
-                double tmp;
-                if (!double.TryParse(LastValue, out tmp))
+                double tmp = 0;
+                if (LastValue != null && !double.TryParse(LastValue.Replace(",", "."), System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowLeadingSign,
+                                                            System.Globalization.CultureInfo.InvariantCulture, out tmp))
                 { tmp = 0; }
 
                 return tmp;
