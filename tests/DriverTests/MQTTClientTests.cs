@@ -182,14 +182,19 @@ namespace DriverTests
             try
             {
                 Run("MQTTClient ConnectionAdd " + Connection(Broker.FreePort()));
+                Run("MQTTClient ConnectionAdd " + Connection(_broker.Port));
                 Run("MQTTClient NodeAdd " + NODE);
+                Run("MQTTClient NodeAdd " + NODE.Replace("\"ConnectionId\":1", "\"ConnectionId\":2"));
 
                 Assert.Equal("1", Run("MQTTClient SetIsEnabled 1"));
                 Assert.Contains("WARNING MQTTClient", log.ToString());
                 Assert.False(Output.Contains("event MQTTClient N1S1 Status.Connection 1"));
+                Assert.True(Output.WaitFor("event MQTTClient N2S1 Status.Connection 1"));
+                Assert.Equal("False", Run("MQTTClient IsDeviceConnected"));
 
                 Run("MQTTClient ConnectionEdit {\"Id\":1,\"Hostname\":\"127.0.0.1\",\"Port\":" + _broker.Port + "}");
                 Assert.True(Output.WaitFor("event MQTTClient N1S1 Status.Connection 1"));
+                Assert.Equal("True", Run("MQTTClient IsDeviceConnected"));
             }
             finally
             {

@@ -362,9 +362,10 @@ namespace MQTTClientDriver
                 Logger.Instance.WriteToLog(new LogEntry { Domain = this.Domain, Level = Logger.LogLevel.INFO, Description = "MQTT client Connect" });
             }
 
-            try
+            this._connected = true;
+            foreach (MQTTConnection conn in this.Settings.ConnectionList)
             {
-                foreach (MQTTConnection conn in this.Settings.ConnectionList)
+                try
                 {
                     if (conn.Clientid.Equals(""))
                         conn.Clientid = Guid.NewGuid().ToString();
@@ -382,12 +383,12 @@ namespace MQTTClientDriver
                     //Connect to the broker
                     conn.Client.Connect(true);
                 }
+                catch(Exception ex)
+                {
+                    Logger.Instance.WriteToLog(new LogEntry { Domain = this.Domain, Level = Logger.LogLevel.WARNING, Description = ex.Message + "/n" + ex.StackTrace });
+                    this._connected = false;
+                }
             }
-            catch(Exception ex)
-            {
-                Logger.Instance.WriteToLog(new LogEntry { Domain = this.Domain, Level = Logger.LogLevel.WARNING, Description = ex.Message + "/n" + ex.StackTrace });
-            }
-            this._connected = true;
             return this._connected;
         }
     
