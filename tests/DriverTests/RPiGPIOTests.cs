@@ -40,6 +40,10 @@ namespace DriverTests
             Run("RPiGPIO SetPinProperty Pin_P1_12 IsOutput 1");
             Run("RPiGPIO SetPinProperty Pin_P1_12 Enabled 1");
             Assert.Equal(GenericDriver.Module.DeviceTypes.S_DIGITAL_OUTPUT, Modules.Instance.Find("RPiGPIO", "Pin_P1_12").DeviceType);
+            Run("RPiGPIO SetPinProperty Pin_P1_12 IsOutput 0");
+            Assert.Equal(GenericDriver.Module.DeviceTypes.S_DIGITAL_INPUT, Modules.Instance.Find("RPiGPIO", "Pin_P1_12").DeviceType);
+            Assert.Single(Modules.Instance.Find("RPiGPIO", "Pin_P1_12").Properties);
+            Run("RPiGPIO SetPinProperty Pin_P1_12 IsOutput 1");
 
             Assert.Equal("0", Run("RPiGPIO SetPinProperty Pin_P1_12 Enabled 0"));
             Assert.Null(Modules.Instance.Find("RPiGPIO", "Pin_P1_12"));
@@ -113,13 +117,15 @@ namespace DriverTests
         public void InputsRaiseThePropertyOfTheirDeviceType(string deviceType, string property)
         {
             Run("RPiGPIO SetPinProperty Pin_P1_11 Enabled 1");
+            GenericDriver.Module module = Modules.Instance.Find("RPiGPIO", "Pin_P1_11");
+            module.DeviceType = (GenericDriver.Module.DeviceTypes)System.Enum.Parse(typeof(GenericDriver.Module.DeviceTypes), deviceType);
             Run("RPiGPIO SetIsEnabled 1");
-            Assert.True(Output.WaitFor("event RPiGPIO Pin_P1_11 Sensor.DigitalValue 0"));
+            Assert.True(Output.WaitFor("event RPiGPIO Pin_P1_11 " + property + " 0"));
 
-            Modules.Instance.Find("RPiGPIO", "Pin_P1_11").DeviceType = (GenericDriver.Module.DeviceTypes)System.Enum.Parse(typeof(GenericDriver.Module.DeviceTypes), deviceType);
             SetLevel(17, "1");
 
             Assert.True(Output.WaitFor("event RPiGPIO Pin_P1_11 " + property + " 1"));
+            Assert.Single(module.Properties, p => p.Name == "Sensor.DigitalValue");
         }
     }
 }

@@ -478,9 +478,10 @@ namespace RPiGPIODriver
                 {
                     if (!pin.IsOutput)
                     {
-                        if (rpiModule.DeviceType != Module.DeviceTypes.S_DIGITAL_INPUT)
+                        if (rpiModule.DeviceType == Module.DeviceTypes.S_DIGITAL_OUTPUT)
                         {
-                            rpiModule.Properties.Add(new ModuleParameter() { Name = "Sensor.DigitalValue" });
+                            if (rpiModule.FindProperty("Sensor.DigitalValue") == null)
+                                rpiModule.Properties.Add(new ModuleParameter() { Name = "Sensor.DigitalValue" });
                             rpiModule.DeviceType = Module.DeviceTypes.S_DIGITAL_INPUT;
                             _initialeRead[i] = true;
                         }
@@ -489,7 +490,8 @@ namespace RPiGPIODriver
                     {
                         if (rpiModule.DeviceType != Module.DeviceTypes.S_DIGITAL_OUTPUT)
                         {
-                            rpiModule.Properties.Add(new ModuleParameter() { Name = "Sensor.DigitalValue" });
+                            if (rpiModule.FindProperty("Sensor.DigitalValue") == null)
+                                rpiModule.Properties.Add(new ModuleParameter() { Name = "Sensor.DigitalValue" });
                             rpiModule.DeviceType = Module.DeviceTypes.S_DIGITAL_OUTPUT;
                         }
                     }
