@@ -3,7 +3,8 @@
 # Usage: python3 stubs/modem/modem.py LINK INBOX
 # LINK becomes a symlink to the modem's pseudo-terminal (use it as SMSService.PortName).
 # INBOX holds incoming messages, one a line: sender<TAB>text. Sent messages are printed as
-# "sent <number> <text>" on standard output.
+# "sent <number> <text>" on standard output. A file INBOX.error holding a command makes the modem
+# answer that command once with ERROR, as a modem that is busy does.
 import os
 import pty
 import signal
@@ -47,7 +48,9 @@ def main():
                 if not command:
                     continue
                 upper = command.upper()
-                if upper.startswith("AT+CMGL="):
+                if fails(inbox, upper):
+                    os.write(master, b"\r\nERROR\r\n")
+                elif upper.startswith("AT+CMGL="):
                     for sender, text in read_inbox(inbox):
                         store.append((next_index, sender, text))
                         next_index += 1
@@ -66,6 +69,17 @@ def main():
                     os.write(master, b"\r\nOK\r\n")
     finally:
         os.remove(link)
+
+
+def fails(inbox, command):
+    error = inbox + ".error"
+    if not os.path.exists(error):
+        return False
+    with open(error, encoding="utf-8") as file:
+        if file.read().strip().upper() != command:
+            return False
+    os.remove(error)
+    return True
 
 
 def read_inbox(inbox):

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using SMSGateway;
 using Xunit;
 
@@ -94,6 +96,52 @@ namespace DriverTests
 
             Assert.Equal("True", Run("SMS SendSMS +300 Hi! all {ok}"));
             Assert.True(_sent.WaitFor("sent +300 Hi all ok"));
+        }
+
+        [Fact]
+        public void WithoutSMSCharRegexTheTextIsSentAsItIs()
+        {
+            Run("SMS set_PortName " + StartModem("modem"));
+            Run("SMS set_BaudRate 9600");
+            Run("SMS Start");
+
+            Assert.Equal("True", Run("SMS SendSMS +300 Hi! {ok}"));
+            Assert.True(_sent.WaitFor("sent +300 Hi! {ok}"));
+        }
+
+        [Fact]
+        public void AFailedSendLeavesTheServiceReceivingAndSending()
+        {
+            Configure(StartModem("modem"), "*");
+            string inbox = Path.Combine(_folder, "inbox");
+            Run("SMS Start");
+            WriteAtOnce(inbox, "+100\tfirst\n");
+            Assert.True(Output.WaitFor("sms +100 first"));
+
+            File.WriteAllText(inbox + ".error", "AT+CMGF=1");
+            Assert.Equal("False", Run("SMS SendSMS +300 lost"));
+
+            WriteAtOnce(inbox, "+100\tsecond\n");
+            Assert.True(Output.WaitFor("sms +100 second"));
+            Assert.Equal("True", Run("SMS SendSMS +300 again"));
+        }
+
+        [Fact]
+        public void ThreeSendersAtOnceEachSendTheirOwnMessage()
+        {
+            Configure(StartModem("modem"), "*");
+            string inbox = Path.Combine(_folder, "inbox");
+            Run("SMS Start");
+            WriteAtOnce(inbox, string.Concat(Enumerable.Repeat("+100\tx\n", 12)));
+            WaitUntil(() => new FileInfo(inbox).Length == 0);
+
+            Task<string>[] senders = new[] { "one", "two", "three" }.Select(text =>
+                Task.Factory.StartNew(() => Run("SMS SendSMS +300 " + text), TaskCreationOptions.LongRunning)).ToArray();
+
+            Assert.Equal(new[] { "True", "True", "True" }, senders.Select(sender => sender.Result));
+            Assert.True(_sent.WaitFor("sent +300 one"));
+            Assert.True(_sent.WaitFor("sent +300 two"));
+            Assert.True(_sent.WaitFor("sent +300 three"));
         }
 
         [Fact]

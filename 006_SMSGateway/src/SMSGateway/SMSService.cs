@@ -492,9 +492,9 @@ namespace SMSGateway
                         do
                         {
                             justRead = _serialPort.Read(bytesToRead, totalRead, bytes - totalRead);
-                            totalRead = justRead;
+                            totalRead += justRead;
                         }
-                        while (justRead <= 0);
+                        while (totalRead < bytes);
                     }
                 }
             }
@@ -558,7 +558,8 @@ namespace SMSGateway
                     Thread.Sleep(50);
                 }
 
-                while (_state != modemState.sendingSMS)
+                bool sending = false;
+                while (!sending)
                 {
                     if (_state == modemState.portNotInitialized || _state == modemState.internalError)
                     {
@@ -582,6 +583,7 @@ namespace SMSGateway
                                 if (_state == modemState.idle)
                                 {
                                     _state = modemState.sendingSMS;
+                                    sending = true;
                                 }
                                 else
                                 {
@@ -603,7 +605,7 @@ namespace SMSGateway
 
         public bool SendSMSInternal(string phoneNo, string message)
         {
-            message = Regex.Replace(message, SMSCharRegex, String.Empty);
+            message = Regex.Replace(message, SMSCharRegex ?? String.Empty, String.Empty);
             phoneNo = Regex.Replace(phoneNo ?? String.Empty, "[\"\\r\\n\\u001A\\u001B]", String.Empty);
             bool result = false;
 
@@ -667,6 +669,11 @@ namespace SMSGateway
                         }
                         else
                         {
+                            lock (_lockState)
+                            {
+                                _state = modemState.internalError;
+                            }
+
                             if (DebugMode)
                                 Logger.Instance.WriteToLog(new LogEntry() { Domain = SMSService.SMSLogDomain, Level = Logger.LogLevel.ERROR, Description = "Send SMS error, AT+CMGF=1 command." });
                         }
