@@ -19,7 +19,7 @@ namespace MQTTClientDriver
 
         public override string Domain
         {
-            get { return "MQTTClient"; }
+            get { return Domains.MQTTCLIENT; }
         }
 
         public Boolean IsConnected
@@ -416,7 +416,7 @@ namespace MQTTClientDriver
 
                     foreach (MQTTNode nodeitem in conn.NodeList)
                     {
-                        MessageReceived(new DriverPropertyChangedData() { Domain = this.Domain, Address = nodeitem.Address, Property = "Status.Connection", Value="0" });
+                        MessageReceived(new DriverPropertyChangedData() { Domain = this.Domain, Address = nodeitem.Address, Property = ModuleParameter.STATUS_CONNECTION, Value="0" });
                     }
                 }
             }

@@ -28,7 +28,7 @@ namespace MQTTClientDriver
                     }
                 }
 
-                this._cli.MessageReceived(new DriverPropertyChangedData() { Domain = this._cli.Domain, Address = nodeitem.Address, Property = "Status.Connection", Value = "1" });
+                this._cli.MessageReceived(new DriverPropertyChangedData() { Domain = this._cli.Domain, Address = nodeitem.Address, Property = ModuleParameter.STATUS_CONNECTION, Value = "1" });
             }
         }
 
@@ -65,7 +65,7 @@ namespace MQTTClientDriver
             {
                 foreach (MQTTNode nodeitem in this._conn.NodeList)
                 {
-                    this._cli.MessageReceived(new DriverPropertyChangedData() { Domain = this._cli.Domain, Address = nodeitem.Address, Property = "Status.Connection", Value = "0" });
+                    this._cli.MessageReceived(new DriverPropertyChangedData() { Domain = this._cli.Domain, Address = nodeitem.Address, Property = ModuleParameter.STATUS_CONNECTION, Value = "0" });
                 }
             }
             catch (Exception ex)

@@ -138,7 +138,7 @@ namespace RPiGPIODriver
         {
             get
             {
-                return "RPiGPIO";
+                return Domains.RPIGPIO;
             }
         }
 
@@ -368,7 +368,7 @@ namespace RPiGPIODriver
                     {
                         Module rpiModule = Modules.Instance.ModuleList.Find(mc => mc.Domain == this.Domain &&
                             mc.Address == pin.ConnectorPin);
-                        ModuleParameter parameter = rpiModule.FindProperty("Sensor.DigitalValue");
+                        ModuleParameter parameter = rpiModule.FindProperty(ModuleParameter.SENSOR_DIGTAL_VALUE);
                         if (parameter != null)
                         {
                             write(pin.ConnectorPin, parameter.Value);
@@ -466,7 +466,7 @@ namespace RPiGPIODriver
                 if (rpiModule == null)
                 {
                     List<ModuleParameter> pars = new List<ModuleParameter>();
-                    ModuleParameter par = new ModuleParameter() { Name = "Sensor.DigitalValue" };
+                    ModuleParameter par = new ModuleParameter() { Name = ModuleParameter.SENSOR_DIGTAL_VALUE };
                     pars.Add(par);
                     if (!pin.IsOutput)
                     {
@@ -480,8 +480,8 @@ namespace RPiGPIODriver
                     {
                         if (rpiModule.DeviceType == Module.DeviceTypes.S_DIGITAL_OUTPUT)
                         {
-                            if (rpiModule.FindProperty("Sensor.DigitalValue") == null)
-                                rpiModule.Properties.Add(new ModuleParameter() { Name = "Sensor.DigitalValue" });
+                            if (rpiModule.FindProperty(ModuleParameter.SENSOR_DIGTAL_VALUE) == null)
+                                rpiModule.Properties.Add(new ModuleParameter() { Name = ModuleParameter.SENSOR_DIGTAL_VALUE });
                             rpiModule.DeviceType = Module.DeviceTypes.S_DIGITAL_INPUT;
                             _initialeRead[i] = true;
                         }
@@ -490,8 +490,8 @@ namespace RPiGPIODriver
                     {
                         if (rpiModule.DeviceType != Module.DeviceTypes.S_DIGITAL_OUTPUT)
                         {
-                            if (rpiModule.FindProperty("Sensor.DigitalValue") == null)
-                                rpiModule.Properties.Add(new ModuleParameter() { Name = "Sensor.DigitalValue" });
+                            if (rpiModule.FindProperty(ModuleParameter.SENSOR_DIGTAL_VALUE) == null)
+                                rpiModule.Properties.Add(new ModuleParameter() { Name = ModuleParameter.SENSOR_DIGTAL_VALUE });
                             rpiModule.DeviceType = Module.DeviceTypes.S_DIGITAL_OUTPUT;
                         }
                     }
@@ -525,7 +525,7 @@ namespace RPiGPIODriver
                             {
                                 Domain = Domain,
                                 Address = pin.ConnectorPin,
-                                Property = "Sensor.DigitalValue",
+                                Property = ModuleParameter.SENSOR_DIGTAL_VALUE,
                                 Value = valStr
                             });
                         }
@@ -535,7 +535,7 @@ namespace RPiGPIODriver
                             {
                                 Domain = Domain,
                                 Address = pin.ConnectorPin,
-                                Property = "Sensor.DoorWindow",
+                                Property = ModuleParameter.SENSOR_DOORWINDOW,
                                 Value = valStr
                             });
                         }
@@ -545,7 +545,7 @@ namespace RPiGPIODriver
                             {
                                 Domain = Domain,
                                 Address = pin.ConnectorPin,
-                                Property = "Sensor.Leak",
+                                Property = ModuleParameter.SENSOR_LEAK,
                                 Value = valStr
                             });
                         }
@@ -555,7 +555,7 @@ namespace RPiGPIODriver
                             {
                                 Domain = Domain,
                                 Address = pin.ConnectorPin,
-                                Property = "Sensor.Motion",
+                                Property = ModuleParameter.SENSOR_MOTION,
                                 Value = valStr
                             });
                         }
@@ -588,7 +588,7 @@ namespace RPiGPIODriver
                 { 
                     Domain = Domain, 
                     Address = pin.ConnectorPin, 
-                    Property = "Sensor.DigitalValue", 
+                    Property = ModuleParameter.SENSOR_DIGTAL_VALUE, 
                     Value = val 
                 });
             }

@@ -30,7 +30,7 @@ namespace VirtualDriver
         */
         public override string Domain
         {
-            get { return "Virtual"; }
+            get { return Domains.VIRTUAL; }
         }
 
         /*
