@@ -120,8 +120,7 @@ namespace MQTTClientDriver
 
         public String ConnectionList()
         {
-            String x = JsonConvert.SerializeObject(Settings.ConnectionList);
-            return x;
+            return JsonConvert.SerializeObject(Settings.ConnectionList);
         }
 
         public String ConnectionRemove(String id)
@@ -230,8 +229,7 @@ namespace MQTTClientDriver
                     nodeout.Add(nodeitem);
                 }
             }
-            String x = JsonConvert.SerializeObject(nodeout);
-            return x;
+            return JsonConvert.SerializeObject(nodeout);
         }
 
         public String NodeGet(String id)
@@ -319,9 +317,9 @@ namespace MQTTClientDriver
                
                 XmlWriterSettings xmlWriterSettings = new XmlWriterSettings();
                 xmlWriterSettings.Indent = true;
-                XmlSerializer x = new XmlSerializer(this.Settings.GetType());
+                XmlSerializer serializer = new XmlSerializer(this.Settings.GetType());
                 XmlWriter xmlWriter = XmlWriter.Create(config, xmlWriterSettings);
-                x.Serialize(xmlWriter, this.Settings);
+                serializer.Serialize(xmlWriter, this.Settings);
                 xmlWriter.Close();
                 result = true;
             }
@@ -336,12 +334,12 @@ namespace MQTTClientDriver
         {
             try
             {
-                XmlSerializer x = new XmlSerializer(typeof(MQTTClientSettings));
+                XmlSerializer serializer = new XmlSerializer(typeof(MQTTClientSettings));
                 String config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, CONFIG, MQTTCLIENT_CONFIG_FILE);
                 StreamReader stream = new StreamReader(config);
                 try
                 {
-                    this.Settings = (MQTTClientSettings)x.Deserialize(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
+                    this.Settings = (MQTTClientSettings)serializer.Deserialize(XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }));
                 }
                 catch 
                 {

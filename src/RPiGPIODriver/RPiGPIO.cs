@@ -174,8 +174,7 @@ namespace RPiGPIODriver
             string result;
             if (value == "1")
             {
-                bool res = connect();
-                result = res ? "1" : "0";
+                result = connect() ? "1" : "0";
             }
             else
             {
@@ -356,8 +355,7 @@ namespace RPiGPIODriver
             }
             try
             {
-                bool result = GPIOInterface.Init();
-                if (!result)
+                if (!GPIOInterface.Init())
                     return false;
                 initPins();
                 _isRunning = true;
@@ -582,8 +580,7 @@ namespace RPiGPIODriver
         {
             if (pin.Enabled && pin.IsOutput)
             {
-                bool valBool = val == "1";
-                GPIOInterface.Write(pin.GPIOPin, valBool);
+                GPIOInterface.Write(pin.GPIOPin, val == "1");
                 DriverPropertyChangedEvent(new DriverPropertyChangedData() 
                 { 
                     Domain = Domain, 
@@ -688,7 +685,6 @@ namespace RPiGPIODriver
 
         public string SetRevision(string revision)
         {
-            string result = "";
             if (revision == "0")
                 _settings.RPiVersion = GPIOInterface.RPiVersion.Rev1;
             else if (revision == "1")
@@ -697,8 +693,7 @@ namespace RPiGPIODriver
                 _settings.RPiVersion = GPIOInterface.RPiVersion.BPlus;
             initPins();
             SaveConfig();
-            result = ((int)_settings.RPiVersion).ToString();
-            return result;
+            return ((int)_settings.RPiVersion).ToString();
         }
     }
 }

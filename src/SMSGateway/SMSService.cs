@@ -631,7 +631,7 @@ namespace SMSGateway
                             {
                                 _recBuffer = string.Empty;
 
-                                if (executeCommand(message + @"" + (char)26, 3000))
+                                if (executeCommand(message + (char)26, 3000))
                                 {
                                     result = true;
                                     lock (_lockState)
