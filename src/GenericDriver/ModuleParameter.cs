@@ -101,14 +101,7 @@ namespace GenericDriver
         {
             get
             {
-                double tmp = 0;
-                if (Value != null && !double.TryParse(Value.Replace(",", "."), System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowLeadingSign,
-                                                            System.Globalization.CultureInfo.InvariantCulture, out tmp) )
-                {
-                    tmp = 0.0;
-                }
-
-                return tmp;
+                return parseDecimal(Value);
             }
         }
         
@@ -116,13 +109,20 @@ namespace GenericDriver
         {
             get
             {
-                double tmp = 0;
-                if (LastValue != null && !double.TryParse(LastValue.Replace(",", "."), System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowLeadingSign,
-                                                            System.Globalization.CultureInfo.InvariantCulture, out tmp))
-                { tmp = 0; }
-
-                return tmp;
+                return parseDecimal(LastValue);
             }
+        }
+
+        private static double parseDecimal(string value)
+        {
+            double tmp = 0;
+            if (value != null && !double.TryParse(value.Replace(",", "."), System.Globalization.NumberStyles.AllowDecimalPoint | System.Globalization.NumberStyles.AllowLeadingSign,
+                                                        System.Globalization.CultureInfo.InvariantCulture, out tmp) )
+            {
+                tmp = 0.0;
+            }
+
+            return tmp;
         }
     }
 }
